@@ -10,8 +10,6 @@ using Crestron.DeviceDrivers.API.Clusters;
 using Crestron.DeviceDrivers.API.EntityFramework;
 using Crestron.DeviceDrivers.API.EntityFramework.Traits;
 
-using VELLERA.Matter;
-using VELLERA.Matter.Driver;
 using static VELLERA.AttributeClusterMapping;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
