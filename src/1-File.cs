@@ -5,7 +5,7 @@ using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
-using static EntityContainer;
+using static VELLERA.EntityContainer;
 
 public class CustomPropertyInstance : PropertyInstance
 {

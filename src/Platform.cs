@@ -22,6 +22,7 @@ using PRIMITIVECONFIGURATIONITEMATTRIBUTEID = Crestron.DeviceDrivers.EntityModel
 
 using DRIVERMETHODID = Definitions.Definitions.DriverMethodIds;
 using CONFIGURATIONITEMID = Definitions.Definitions.ConfigurationItemIds;
+namespace VELLERA;
 
 public partial class Platform : ReflectedAttributeDriverEntity
 {

@@ -1,5 +1,6 @@
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
+using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
 using Crestron.DeviceDrivers.SDK.EntityModel.Services;
 using Newtonsoft.Json;
 using System;

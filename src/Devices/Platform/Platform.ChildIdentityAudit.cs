@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
+namespace VELLERA;
 
 public partial class Platform
 {

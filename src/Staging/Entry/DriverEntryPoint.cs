@@ -4,6 +4,7 @@ using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.SimplSharp;
+using VELLERA;
 
 public sealed class EntryPoint : DriverAssemblyEntryPoint
 {

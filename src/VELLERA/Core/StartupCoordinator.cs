@@ -18,12 +18,14 @@ namespace VELLERA
 			RootConfigured = 20,
 
 			TransportStarted = 30,
+			PlatformRunning = 35,
 			JsonFetched = 40,
 			DevicesBuilt = 50,
 
 			NormalSubcontrollersFlushed = 60,
 			CallbackIdle = 105,
 			AttributesInitialized = 80,
+			WebhookMonitorStarted = 85,
 
 			ContainersBuilt = 90,
 			ContainerSubcontrollersFlushed = 100,

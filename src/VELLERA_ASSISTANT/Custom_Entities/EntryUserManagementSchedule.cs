@@ -5,7 +5,7 @@ namespace VELLERA
     [EntityDataType(Id = "entryUserManagement:Schedule")]
     public class EntryUserManagementSchedule
     {
-        public EntryUserManagementSchedule(EntryUserManagementAccessType accessType, EntryUserManagementWeeklyAccessTime weeklyAccessSchedule, EntryUserManagementTimeInterval timeInterval)
+        public EntryUserManagementSchedule(EntryUserManagementAccessType accessType, EntryUserManagementWeeklyAccessTime weeklyAccessSchedule = null, EntryUserManagementTimeInterval timeInterval = null)
         {
             AccessType = accessType;
             WeeklyAccessSchedule = weeklyAccessSchedule;

@@ -5,7 +5,7 @@ namespace VELLERA
     [EntityDataType(Id = "entryUserManagement:User")]
     public class EntryUserManagementUser
     {
-        public EntryUserManagementUser(string userId, string name, bool? enabled, EntryUserManagementSchedule accessSchedule)
+        public EntryUserManagementUser(string userId, string name, bool? enabled, EntryUserManagementSchedule accessSchedule = null)
         {
             _userId = userId;
             _name = name;

@@ -5,7 +5,7 @@ namespace VELLERA
     [EntityDataType(Id = "lock:Event")]
     public class LockEvent
     {
-        public LockEvent(LockEventType eventType, string associatedUserId)
+        public LockEvent(LockEventType eventType, string associatedUserId = null)
         {
             EventType = eventType;
             AssociatedUserId = associatedUserId;

@@ -124,7 +124,7 @@ namespace VELLERA
                             if (newValue is string fanMode)
                             {
                                 LogDebug($"[SUCCESS] FanMode = {fanMode}");
-                                _entity.SetFanModeState(fanMode, notify: false);
+                                _entity.SetFanModeState(fanMode, CH: false);
                             }
                             else
                             {

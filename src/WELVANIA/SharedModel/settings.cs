@@ -636,6 +636,19 @@ namespace VELLERA
             return null;
         }
 
+        // Updates the saved token for a driver instance, keeping its host/port.
+        public static void SetConnectionToken(string driverId, string token)
+        {
+            var config = GetDatabaseConfig(driverId);
+            if (config == null)
+            {
+                LogDebug("[DBCFG][ERROR] " + driverId + " No database config. Token not saved.");
+                return;
+            }
+
+            SetDatabaseConfig(driverId, config.Value.Host, config.Value.Port, token);
+        }
+
         #endregion
 
         // For container registration ordering (legacy)

@@ -580,13 +580,13 @@ namespace VELLERA
         /// Controls the raising adjustment of the LightDimmer Entity.
         /// </summary>
         [EntityCommandAttribute(Id = "lightDimmer:raise")]
-        public void LightDimmerRaise(LightType.CommandFunction action)
+        public void LightDimmerRaise(EntityLightTunable.CommandFunction action)
         {
             if (IsLowering) return; // Ignore incoming command when lowering is in progress
 
             LogDebug($"[UPDATE] Raise command invoked with action: {action}");
 
-            if (action == LightType.CommandFunction.High)
+            if (action == EntityLightTunable.CommandFunction.High)
             {
                 IsRaising = true;
                 StartDimmerTimer(increment: true);
@@ -602,13 +602,13 @@ namespace VELLERA
         /// Controls the lowering adjustment of the LightDimmer Entity.
         /// </summary>
         [EntityCommandAttribute(Id = "lightDimmer:lower")]
-        public void LightDimmerLower(LightType.CommandFunction action)
+        public void LightDimmerLower(EntityLightTunable.CommandFunction action)
         {
             if (IsRaising) return; // Ignore incoming command when raising is in progress
 
             LogDebug($"[UPDATE] Lower command invoked with action: {action}");
 
-            if (action == LightType.CommandFunction.High)
+            if (action == EntityLightTunable.CommandFunction.High)
             {
                 IsLowering = true;
                 StartDimmerTimer(increment: false);

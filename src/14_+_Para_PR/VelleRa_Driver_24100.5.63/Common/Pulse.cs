@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using VELLERA.Definitions;
+using Definitions;
 
 namespace VELLERA
 {

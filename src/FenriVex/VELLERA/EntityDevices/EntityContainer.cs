@@ -15,7 +15,7 @@ namespace VELLERA
 {
     public class EntityContainer : ReflectedAttributeDriverEntity
     {
-        public readonly ConcurrentDictionary<string, (string, string, string, string)> _CommandMap =
+        public readonly ConcurrentDictionary<string, (string ContainerId, string DeviceId, string DeviceType, string CommandName)> _CommandMap =
             new ConcurrentDictionary<string, (string, string, string, string)>(); // (containerId, deviceId, deviceType, command)
 
         public readonly ConcurrentDictionary<string, (string, string, string, string)> _PropertyMap =

@@ -1,0 +1,6 @@
+namespace VELLERA
+{
+    public interface IRoom
+    {
+    }
+}

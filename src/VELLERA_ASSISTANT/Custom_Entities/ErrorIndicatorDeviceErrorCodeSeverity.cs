@@ -1,0 +1,9 @@
+using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
+
+namespace VELLERA
+{
+    [EntityDataType(Id = "errorIndicator:DeviceErrorCodeSeverity")]
+    public enum ErrorIndicatorDeviceErrorCodeSeverity
+    {
+    }
+}
