@@ -325,6 +325,11 @@ namespace VELLERA
                 LegacyInstallerSettingsMode.AuditLiveDevice(_driverId, controllerId, deviceSubType);
                 Settings.EnsureDeviceDefaults(_driverId, controllerId, deviceSubType);
                 IDriverConfigurationController configuration = CreateChildConfigurationController(controllerId, deviceSubType);
+                Dictionary<string, SavedChildIdentityAudit.Child> savedChildren;
+                SavedChildIdentityAudit.Child saved;
+                if (configuration != null && LegacyInstallerSettingsMode.TryGetSavedChildMetadataSnapshot(_driverId, out savedChildren)
+                    && savedChildren.TryGetValue(controllerId, out saved) && !SavedMetadataMatchesCanonical(saved, metadata))
+                    configuration = new IdentityGuardedConfigurationController(configuration, new ManagedConfigurationIdentityEventGuard(this, controllerId, saved.HostId, saved.RoomId));
                 var child = new ConfigurableDriverEntity(controllerId, entity, configuration);
                 lock (_managedDevicesLock)
                 {
@@ -581,6 +586,7 @@ namespace VELLERA
         public void ScheduleManagedChildLivenessAudit()
         {
             if (!_finalPublishCompleted || _pririVioDisposed) return;
+            if (_startup.IsReady) StartManagedIdentityAutoRepairTimer();
             lock (_gatewayLock)
             {
                 if (_livenessAuditTimer != null) _livenessAuditTimer.Dispose();
@@ -618,6 +624,7 @@ namespace VELLERA
                 if (_bridgingTimer != null) _bridgingTimer.Dispose();
                 if (_livenessAuditTimer != null) _livenessAuditTimer.Dispose();
             }
+            StopManagedIdentityAutoRepairTimer();
             if (_license != null) _license.Dispose();
             _license = null;
             RuntimeDeviceRegistry.RemoveIfOwned(Instances, _driverId, this);
