@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace VELLERA
 {
-    public static class MultiInstanceStartupGate
+    public static partial class MultiInstanceStartupGate
     {
         private static readonly object Sync = new object();
 

@@ -75,7 +75,7 @@ namespace VELLERA
     /// <remarks>Implements the IDisposable interface so the transport can release its handlers.
     /// All communication uses HTTP-based webhook and API protocols. This class is typically created and
     /// managed by higher-level driver components to coordinate device and messenger logic.</remarks>
-    public class DeviceTransport : IDisposable
+    public partial class DeviceTransport : IDisposable
     {
         //State
 
