@@ -458,6 +458,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 			{
 				if (entity == null || !_hooked.Add(entity)) return;
 			}
+			var reflected = entity.PropertyIds; // reading the entity hooks its [EntityEvent] events, as the host does when a child is published
 			entity.PropertyChanged += (id, value) => OnPropertyChanged(controllerId, id, value);
 			entity.EventRaised += evt => OnEventRaised(controllerId, evt);
 		}
