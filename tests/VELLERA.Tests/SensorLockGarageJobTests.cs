@@ -25,7 +25,6 @@ namespace VELLERA.Tests
 		// Posts a reading as the gateway does, waits until the property shows it, and returns the events it raised.
 		private string[] Reading(string id, int cluster, string json, string property, string shown)
 		{
-			f.Controller.GetState(id); // as the host reads a tile; the SDK stand-in hooks events only once an entity is reflected
 			int mark = f.Events.Count;
 			f.Set(id, cluster, id == Contact ? 0 : 0x3F00, json);
 			Assert.True(f.WaitFor(id, property, v => v == shown), property + " is " + f.Get(id, property) + ", not " + shown);
