@@ -60,6 +60,19 @@ namespace VELLERA
             }
         }
 
+        // The first active heartbeat after a token recovery ends the authentication fault and reads the devices' online states again.
+        private async Task CompleteAuthenticationRecoveryAsync()
+        {
+            if (!_awaitingHeartbeatAfterAuthRecovery)
+                return;
+
+            _awaitingHeartbeatAfterAuthRecovery = false;
+            _webhookAuthBlocked = false;
+            _webhookLostStateLatched = false;
+            LogDebug($"[AUTH][RECOVER][HEARTBEAT] {DriverID} Active heartbeat after the token change. Reconciling device online states.");
+            await _deviceTransport.ReconcileOnlineStatesFromServerAsync().ConfigureAwait(false);
+        }
+
         private bool ValidateConfigurationMatchesReality()
         {
             List<IDevice> devices = _deviceManager?.devices?.Values.ToList() ?? new List<IDevice>();

@@ -957,6 +957,7 @@ namespace VELLERA
                             var timeoutExt = Ext.NowWithTimeZone();
                             Diagnostics.SetStatus(DriverID, timeoutExt.ToString("g"));
                             _platform.SetPlatformOnline(DriverID);
+                            await CompleteAuthenticationRecoveryAsync().ConfigureAwait(false);
 
                             break;
 
@@ -1219,6 +1220,7 @@ namespace VELLERA
             Common.Token = token;
             Diagnostics.SetConnectionToken(DriverID, token);
             Settings.SetConnectionToken(DriverID, token);
+            _deviceTransport.UpdateAuthenticationToken(token);
 
             LogDebug($"[AUTH][CONFIG][APPLY] {DriverID} Token changed. Tokens are not logged.");
 
