@@ -1528,6 +1528,24 @@ namespace VELLERA
                         LogDebug($"[ERROR] <<-- device.CoolEnabled {device.CoolEnabled}");
                     }
                     break;
+                case "hvacauto":
+                    if (device.IsHvacModeSupported)
+                    {
+                        this.ReadyHVAC(deviceId);
+                        device.DeviceStatus = "HVAC Auto";
+                        device.CurrentTemperatureLabel = "Auto Mode";
+                        device.IsHvacAuto = false;
+                        device.ModeIcon = "icPlaceholder";
+                        device.IsHvacComfort = device.IsHvacStandby = device.IsHvacEconomy = device.IsHvacProtection = true;
+                        device.HvacModeOnly = true;
+                        this.FireEvent("HvacAutoEvent");
+                        if (device.SendMode != "hvacauto")
+                        {
+                            device.SendMode = "hvacauto";
+                            DeviceTransport.HandleCommand(device.DriverId, deviceId, 513, 16131, 0);
+                        }
+                    }
+                    break;
                 case "hvaccomfort":
                     if (device.IsHvacModeSupported)
                     {

@@ -318,6 +318,28 @@ namespace VELLERA
         {
             return (new List<EntityWindowCovering>(Devices.Values)).AsReadOnly();
         }
+
+        // Used by EntityContainer to mirror and set this shade's properties.
+        public bool TryGetPropertyDefinition(string deviceId, string propertyId, out DriverEntityPropertyDefinition definition)
+        {
+            definition = null;
+            return deviceId == ControllerId && _properties.ContainsKey(propertyId);
+        }
+
+        public object TryGetPropertyValue(string deviceId, string propertyId)
+        {
+            return deviceId == ControllerId && _properties.TryGetValue(propertyId, out var entry) ? entry.Property.GetValue(this) : null;
+        }
+
+        public ExtensionOperationResult AllPropertyValue(string propertyId, string value)
+        {
+            switch (propertyId)
+            {
+                case "targetLift": return SetTargetLift(value);
+                case "targetTilt": return SetTargetTilt(value);
+                default: return new ExtensionOperationResult(OperationResultCode.Error, $"Property '{propertyId}' cannot be set.");
+            }
+        }
         
         private void FireEvent(string EventName)
         {

@@ -195,7 +195,7 @@ namespace VELLERA
         {
             if (currentValue != newValue)
             {
-                device.NotifyPropertyChanged(eventName.Replace("Event", "Enabled"), new DriverEntityValue(newValue));
+                device.NotifyPropertyChanged(eventName.Replace("Event", "enable").ToLowerInvariant(), new DriverEntityValue(newValue));
                 if (newValue)
                 {
                     RegisterEvents(eventName, eventDisplayName, ref eventInstance);

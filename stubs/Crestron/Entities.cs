@@ -225,7 +225,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 		}
 
 		protected void RemoveProperty(string propertyId) { _properties.TryRemove(propertyId, out _); }
-		public void RemoveCommand(string commandId) { _commands.TryRemove(commandId, out _); }
+		public virtual void RemoveCommand(string commandId) { _commands.TryRemove(commandId, out _); }
 		protected void RemoveEvent(string eventId) { _events.TryRemove(eventId, out _); }
 		protected void RemoveTypeReference(string typeId) { }
 
@@ -310,6 +310,13 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 			var parameters = handlerType.GetMethod("Invoke").GetParameters().Select(p => Expression.Parameter(p.ParameterType)).ToArray();
 			var raise = Expression.Call(Expression.Constant(this), typeof(BaseDriverEntity).GetMethod(nameof(RaiseEntityEvent)), Expression.Constant(new DriverEntityEvent(eventId)));
 			return Expression.Lambda(handlerType, raise, parameters).Compile();
+		}
+
+		public override void RemoveCommand(string commandId)
+		{
+			EnsureReflected();
+			lock (_reflectLock) _reflectedCommands.Remove(commandId);
+			base.RemoveCommand(commandId);
 		}
 
 		public override IEnumerable<string> PropertyIds { get { EnsureReflected(); return _reflectedProperties.Keys.Union(base.PropertyIds).ToList(); } }

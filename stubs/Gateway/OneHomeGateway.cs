@@ -237,8 +237,8 @@ namespace Gateway
                 }
                 Post(feedback);
             }
-            else if (cluster == WindowCovering && command == 0x3F00) MoveShade(id, true, 100);
-            else if (cluster == WindowCovering && command == 0x3F01) MoveShade(id, true, 0);
+            else if (cluster == WindowCovering && command == 0x3F00) MoveShade(id, true, 0);
+            else if (cluster == WindowCovering && command == 0x3F01) MoveShade(id, true, 100);
             else if (cluster == WindowCovering && command == 0x3F02)
             {
                 Post(new List<JObject>
@@ -253,11 +253,11 @@ namespace Gateway
             }
         }
 
-        // Lift 100 = open. Reports the target and the motion now, the reached position and "not_moving" a moment later.
+        // Lift 0 = open, 100 = closed (as the driver's UI reads it). Reports the target and the motion now, the reached position and "not_moving" a moment later.
         private void MoveShade(string id, bool lift, double target)
         {
             double current = (double)State(id, WindowCovering, lift ? 0x3F01 : 0x3F03);
-            string motion = target > current ? "opening" : target < current ? "closing" : "not_moving";
+            string motion = target < current ? "opening" : target > current ? "closing" : "not_moving";
 
             Post(new List<JObject>
             {

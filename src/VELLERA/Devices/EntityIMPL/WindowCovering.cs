@@ -233,8 +233,8 @@ namespace VELLERA
                                     
                                     dynamic opState = new
                                     {
-                                        Tilt = tiltStateCandidate,
-                                        Lift = liftState
+                                        tilt = tiltStateCandidate,
+                                        lift = liftState
                                     };
 
                                     _entity.UpdateEventStatus(deviceId, opState);

@@ -141,7 +141,7 @@ namespace VELLERA
         {
             if (currentValue != newValue)
             {
-                device.NotifyPropertyChanged(eventName.Replace("Event", "Enabled"), new DriverEntityValue(newValue));
+                device.NotifyPropertyChanged(eventName.StartsWith("Fan") && eventName != "FanEvent" ? eventName.Replace("Event", "enable").ToLowerInvariant() : eventName.Replace("Event", "Enabled"), new DriverEntityValue(newValue));
 
                 if (newValue)
                     RegisterEvents(eventName, eventDisplayName, ref eventInstance);
@@ -1222,7 +1222,6 @@ namespace VELLERA
                         break;
 
                     case "offatt":
-                            device.LastActiveMode = "off";
                             device.IsOff = false;
                             device.DeviceStatus = "Off";
                             device.CurrentTemperatureLabel = "AC Off";
@@ -1240,7 +1239,6 @@ namespace VELLERA
                     case "off":
                         if (device.OffEnabled)
                         {
-                            device.LastActiveMode = "off";
                             device.IsOff = false;
                             device.DeviceStatus = "Off";
                             device.CurrentTemperatureLabel = "AC Off";
