@@ -893,13 +893,13 @@ namespace VELLERA
             {
                 if (PreviousKelvin >= KelvinMin && PreviousKelvin <= KelvinMax)
                 {
-                    SetKelvin = PreviousKelvin;
+                    PendingKelvin = PreviousKelvin;
                     LogDebug($"[UPDATE] Direct Kelvin: Set {SetKelvin} = Previous {PreviousKelvin}");
                     RateLimitTimer();
                 }
                 else if (PreviousKelvin == -1)
                 {
-                    SetKelvin = KelvinMin;
+                    PendingKelvin = KelvinMin;
                     LogDebug($"[UPDATE] Direct Kelvin: Set {SetKelvin} = KelvinMin {KelvinMin}");
                     RateLimitTimer();
                 }

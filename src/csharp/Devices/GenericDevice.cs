@@ -78,7 +78,7 @@ namespace VELLERA
                 case 0xF008: // 61448 - Disc
                     if (newValue != null)
                     {
-                        string newStatus = newValue.ToString();
+                        string newStatus = newValue as string;
                         if (string.IsNullOrEmpty(newStatus))
                         {
                             _entity.UpdateStatusText(deviceId, "Disc", "");

@@ -164,7 +164,7 @@ namespace VELLERA
                     }
                     else if (attributeId == 16129)
                     {
-                        if (newValue != null && ushort.TryParse(newValue.ToString(), out ushort hue))
+                        if (newValue != null && double.TryParse(newValue.ToString(), out double hue))
                         {
                             double normalizedHue = Math.Round(ClampHue(hue / 360.0), 2);
                             LogDebug($"[SUCCESS][HUE] new = {hue}, normalizedHue = {normalizedHue}");
@@ -174,7 +174,7 @@ namespace VELLERA
                     }
                     else if (attributeId == 16130)
                     {
-                        if (newValue != null && ushort.TryParse(newValue.ToString(), out ushort sat))
+                        if (newValue != null && double.TryParse(newValue.ToString(), out double sat))
                         {
                             double normalizedSat = Math.Round(ClampSaturation(sat / 100.0), 2);
                             LogDebug($"[SUCCESS][SATURATION] new = {sat}, normalized Saturation = {normalizedSat}");
