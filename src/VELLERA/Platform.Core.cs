@@ -47,6 +47,7 @@ namespace VELLERA
         private readonly object _gatewayLock = new object();
         private GatewayTcp _gateway;
         private int _gatewayGeneration;
+        private Task _gatewayStart = Task.CompletedTask;
         private PririVioLicenseRuntime _license;
         private Timer _bridgingTimer;
         private Timer _livenessAuditTimer;
@@ -123,40 +124,41 @@ namespace VELLERA
 
         private void StartGateway(string reason)
         {
-            var config = Settings.GetDatabaseConfig(_driverId);
-            if (config == null) return;
-            int generation;
+            if (Settings.GetDatabaseConfig(_driverId) == null) return;
             lock (_gatewayLock)
             {
                 if (_pririVioDisposed) return;
-                generation = ++_gatewayGeneration;
-                if (_gateway != null)
+                int generation = ++_gatewayGeneration;
+                // GatewayTcp pairs the devices inside its constructor: keep that off the caller's thread, and run one
+                // start at a time, so that a start in flight can't fail the startup of the one that replaces it.
+                _gatewayStart = _gatewayStart.ContinueWith(previous => RunGateway(generation, reason), TaskScheduler.Default);
+            }
+        }
+
+        private void RunGateway(int generation, string reason)
+        {
+            var config = Settings.GetDatabaseConfig(_driverId);
+            lock (_gatewayLock)
+            {
+                if (_pririVioDisposed || generation != _gatewayGeneration || config == null) return;
+                if (_gateway != null) _gateway.Dispose();
+                _gateway = null;
+            }
+            if (_startup.HasReached(StartupCoordinator.StartupPhase.TransportStarted) || _startup.HasFailed) _startup.ResetForNewAttempt(reason);
+            _startup.MoveTo(StartupCoordinator.StartupPhase.TransportStarted, "Starting GatewayTcp. Reason=" + reason);
+            try
+            {
+                var gateway = new GatewayTcp(config.Value.Host, config.Value.Port, config.Value.Token, this);
+                lock (_gatewayLock)
                 {
-                    _gateway.Dispose();
-                    _gateway = null;
-                    _startup.ResetForNewAttempt(reason);
+                    if (_pririVioDisposed || generation != _gatewayGeneration) gateway.Dispose();
+                    else _gateway = gateway;
                 }
             }
-            _startup.MoveTo(StartupCoordinator.StartupPhase.TransportStarted, "Starting GatewayTcp. Reason=" + reason);
-            string host = config.Value.Host, token = config.Value.Token;
-            ushort port = config.Value.Port;
-            // GatewayTcp pairs the devices inside its constructor: keep that off the caller's thread.
-            Task.Run(() =>
+            catch (Exception ex)
             {
-                try
-                {
-                    var gateway = new GatewayTcp(host, port, token, this);
-                    lock (_gatewayLock)
-                    {
-                        if (_pririVioDisposed || generation != _gatewayGeneration) gateway.Dispose();
-                        else _gateway = gateway;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogDebug("[GATEWAY][ERROR] " + _driverId + " GatewayTcp start failed. Reason=[" + reason + "], Error=[" + ex + "]");
-                }
-            });
+                LogDebug("[GATEWAY][ERROR] " + _driverId + " GatewayTcp start failed. Reason=[" + reason + "], Error=[" + ex + "]");
+            }
         }
 
         public void DevicePairComplete(string driverId)
