@@ -103,6 +103,8 @@ namespace VELLERA.Tests
 			foreach (var file in Ours().Where(f => !_files.ContainsKey(f))) File.Delete(file);
 			foreach (var file in _files) File.WriteAllBytes(file.Key, file.Value);
 			foreach (var dir in _missingDirs.Reverse()) if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+			// Forget this test's record too, so that no later save (another test's driver) writes it to the file.
+			((System.Collections.IDictionary)typeof(Settings).GetField("DriverDatabaseConfigs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Remove(_id);
 		}
 
 		[Fact]

@@ -28,6 +28,8 @@ namespace VELLERA.Tests
 		private readonly List<OneHomeGateway> _gateways = new List<OneHomeGateway>();
 		private readonly StringWriter _console = new StringWriter();
 		private readonly TextWriter _previousOut = Console.Out;
+		// The saved gateway configurations are left as the test found them.
+		private readonly Dictionary<string, byte[]> _savedConfig = new[] { ConfigFile, ConfigFile + ".bak" }.Where(File.Exists).ToDictionary(p => p, File.ReadAllBytes);
 
 		public StartTests(GatewayFixture f)
 		{
@@ -40,6 +42,8 @@ namespace VELLERA.Tests
 			foreach (var id in _drivers) DriverHarness.Stop(id);
 			foreach (var gateway in _gateways) gateway.Stop();
 			Console.SetOut(_previousOut);
+			foreach (var path in new[] { ConfigFile, ConfigFile + ".bak" })
+				if (_savedConfig.ContainsKey(path)) File.WriteAllBytes(path, _savedConfig[path]); else File.Delete(path);
 		}
 
 		private DriverController Start(string driverId)
