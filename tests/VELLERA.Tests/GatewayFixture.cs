@@ -52,10 +52,11 @@ namespace VELLERA.Tests
 			return DriverHarness.WaitUntil(() => Events.Any(e => e.Item1 == deviceId && e.Item2 == eventId), timeoutMs);
 		}
 
-		// True once the gateway has applied a write or command to the device and called back with this attribute.
-		public bool WaitForCallback(string deviceId, int clusterId, int attributeId, Func<JToken, bool> value, int timeoutMs = 10000)
+		// True once the gateway has applied a write or command to the device and called back with this attribute
+		// (only callbacks logged after the mark `since`, a count of GatewayLog, are read).
+		public bool WaitForCallback(string deviceId, int clusterId, int attributeId, Func<JToken, bool> value, int since = 0, int timeoutMs = 10000)
 		{
-			return DriverHarness.WaitUntil(() => GatewayLog.Where(l => l.StartsWith("[GATEWAY][CALLBACK] 200 "))
+			return DriverHarness.WaitUntil(() => GatewayLog.Skip(since).Where(l => l.StartsWith("[GATEWAY][CALLBACK] 200 "))
 				.SelectMany(l => (JArray)JObject.Parse(l.Substring(24))["messages"])
 				.Any(m => (string)m["payload"]?["deviceId"] == deviceId && (int?)m["payload"]?["clusterId"] == clusterId
 					&& (int?)m["payload"]?["attributeId"] == attributeId && value(m["payload"]["value"])), timeoutMs);

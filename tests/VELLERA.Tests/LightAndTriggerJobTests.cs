@@ -33,7 +33,7 @@ namespace VELLERA.Tests
 
 		private bool Reached(int mark, string id, int cluster, int attribute, string value)
 		{
-			return DriverHarness.WaitUntil(() => Callbacks(mark, id, cluster, attribute, value + "}") > 0, 10000);
+			return f.WaitForCallback(id, cluster, attribute, v => v.ToString(Newtonsoft.Json.Formatting.None) == value, mark);
 		}
 
 		private int Count(string id, string evt) { return f.Events.Count(e => e.Item1 == id && e.Item2 == evt); }

@@ -37,9 +37,7 @@ namespace VELLERA.Tests
 		// True once the gateway has applied a write of this value to the device (after the given log mark) and called back.
 		private bool Sent(int mark, string id, bool value)
 		{
-			return DriverHarness.WaitUntil(() => f.GatewayLog.Skip(mark).Where(l => l.StartsWith("[GATEWAY][CALLBACK] 200 "))
-				.SelectMany(l => (JArray)JObject.Parse(l.Substring(24))["messages"])
-				.Any(m => (string)m["payload"]["deviceId"] == id && (int)m["payload"]["clusterId"] == 0x0101 && (bool?)m["payload"]["value"] == value), 5000);
+			return f.WaitForCallback(id, 0x0101, 0x3F00, v => (bool?)v == value, mark, 5000);
 		}
 
 		private DriverEntityCommandResult Run(string id, string command, params (string, object)[] args) { return f.Run(id, command, args); }

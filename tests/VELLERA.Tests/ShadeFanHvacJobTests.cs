@@ -27,10 +27,7 @@ namespace VELLERA.Tests
 
 		private bool Sent(string id, int cluster, int attribute, Func<JToken, bool> value, int timeoutMs = 10000)
 		{
-			return DriverHarness.WaitUntil(() => f.GatewayLog.Skip(_log).Where(l => l.StartsWith("[GATEWAY][CALLBACK] 200 "))
-				.SelectMany(l => (JArray)JObject.Parse(l.Substring(24))["messages"])
-				.Any(m => (string)m["payload"]["deviceId"] == id && (int?)m["payload"]["clusterId"] == cluster
-					&& (int?)m["payload"]["attributeId"] == attribute && value(m["payload"]["value"])), timeoutMs);
+			return f.WaitForCallback(id, cluster, attribute, value, _log, timeoutMs);
 		}
 
 		private bool Notified(string id, string propertyId, string value)
