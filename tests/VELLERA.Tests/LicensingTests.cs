@@ -119,9 +119,12 @@ namespace VELLERA.Tests
 				Assert.True(controller.GetConfigurationController(root).ApplyConfiguration(DriverHarness.GatewayConfig("127.0.0.1", gateway.Port, "tok")).Success);
 				Assert.True(DriverHarness.WaitUntil(() => DeviceTransport.GetReadyState(id) && gateway.CallbackUrl != null, 120000), "driver not ready");
 
-				Console.SetOut(TextWriter.Synchronized(console));
+				var synchronized = TextWriter.Synchronized(console);
+				Console.SetOut(synchronized);
 				controller.ExecuteCommand(Light, "light:on", new Dictionary<string, DriverEntityValue>());
-				Assert.Contains(console.ToString().Split('\n'), l => l.Contains("[ERROR") && l.Contains("[LICENSE] " + id + " Command blocked. VELLERA license/trial required for HandleCommand."));
+				string text;
+				lock (synchronized) text = console.ToString(); // the synchronized writer locks itself while it writes
+				Assert.Contains(text.Split('\n'), l => l.Contains("[ERROR") && l.Contains("[LICENSE] " + id + " Command blocked. VELLERA license/trial required for HandleCommand."));
 
 				// The tile shows "on" at once (the entity's own echo); only the gateway's feedback can turn it off again.
 				Assert.Equal(true, controller.GetPropertyValue(Light, "light:isOn").Value);

@@ -27,6 +27,7 @@ namespace VELLERA.Tests
 		private readonly List<string> _drivers = new List<string>();
 		private readonly List<OneHomeGateway> _gateways = new List<OneHomeGateway>();
 		private readonly StringWriter _console = new StringWriter();
+		private readonly TextWriter _synchronizedConsole;
 		private readonly TextWriter _previousOut = Console.Out;
 		// The saved gateway configurations are left as the test found them.
 		private readonly Dictionary<string, byte[]> _savedConfig = new[] { ConfigFile, ConfigFile + ".bak" }.Where(File.Exists).ToDictionary(p => p, File.ReadAllBytes);
@@ -34,7 +35,8 @@ namespace VELLERA.Tests
 		public StartTests(GatewayFixture f)
 		{
 			this.f = f;
-			Console.SetOut(TextWriter.Synchronized(_console));
+			_synchronizedConsole = TextWriter.Synchronized(_console);
+			Console.SetOut(_synchronizedConsole);
 		}
 
 		public void Dispose()
@@ -45,6 +47,9 @@ namespace VELLERA.Tests
 			foreach (var path in new[] { ConfigFile, ConfigFile + ".bak" })
 				if (_savedConfig.ContainsKey(path)) File.WriteAllBytes(path, _savedConfig[path]); else File.Delete(path);
 		}
+
+		// The synchronized writer locks itself while it writes: read the text under the same lock.
+		private string ConsoleText() { lock (_synchronizedConsole) return _console.ToString(); }
 
 		private DriverController Start(string driverId)
 		{
@@ -217,7 +222,7 @@ namespace VELLERA.Tests
 
 			// The installer gives a wrong token: the next command meets 401; the fault takes the children offline and refuses commands.
 			Assert.True(Root(controller).ApplyConfiguration(DriverHarness.GatewayConfig("127.0.0.1", gateway.Port, "wrong")).Success);
-			Assert.True(DriverHarness.WaitUntil(() => _console.ToString().Contains("[AUTH][CONFIG][APPLY] " + id), 10000));
+			Assert.True(DriverHarness.WaitUntil(() => ConsoleText().Contains("[AUTH][CONFIG][APPLY] " + id), 10000));
 			commandMeetsTheFault(Light);
 
 			// The right token: the next heartbeat ends the fault, the children come back online and commands go out again.
