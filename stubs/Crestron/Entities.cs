@@ -134,7 +134,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
 		public event Action<string, DriverEntityValue> PropertyChanged;
 		public event Action<DriverEntityEvent> EventRaised;
-		public event Action DefinitionChanged;
 		public event Action ChildrenChanged;
 
 		public IReadOnlyList<ConfigurableDriverEntity> ChildControllers
@@ -196,7 +195,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
 		protected void RaiseDefinitionChangedEvent()
 		{
-			DefinitionChanged?.Invoke();
 		}
 
 		protected DriverEntityValue CreateValueForObject(object value)
@@ -236,7 +234,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
 		public virtual IEnumerable<string> PropertyIds { get { return _properties.Keys; } }
 		public virtual IEnumerable<string> CommandIds { get { return _commands.Keys; } }
-		public virtual IEnumerable<string> EventIds { get { return _events.Keys; } }
 
 		public virtual DriverEntityValue GetPropertyValue(string propertyId)
 		{

@@ -47,11 +47,6 @@ namespace VELLERA.Tests
 			return DriverHarness.WaitUntil(() => condition(Convert.ToString(Get(deviceId, propertyId))), timeoutMs);
 		}
 
-		public bool WaitForEvent(string deviceId, string eventId, int timeoutMs = 10000)
-		{
-			return DriverHarness.WaitUntil(() => Events.Any(e => e.Item1 == deviceId && e.Item2 == eventId), timeoutMs);
-		}
-
 		// True once the gateway has applied a write or command to the device and called back with this attribute
 		// (only callbacks logged after the mark `since`, a count of GatewayLog, are read).
 		public bool WaitForCallback(string deviceId, int clusterId, int attributeId, Func<JToken, bool> value, int since = 0, int timeoutMs = 10000)
