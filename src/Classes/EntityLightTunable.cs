@@ -845,6 +845,7 @@ namespace VELLERA
             device.LightTunableMode = targetMode.Value;
             device.TriggerLightTunableModeChangedEvent();
             device.LightModeColorIsOn = targetMode == LightTunableTuningMode.Color;
+            if (device.LightModeColorIsOn) device.HasConfirmedKelvin = false; // the lamp left the confirmed kelvin: the next one is sent
             LogDebug($"[UPDATE] Light mode changed to {targetMode}");
         }
 

@@ -60,7 +60,7 @@ namespace VELLERA
             }
         }
 
-        // The first active heartbeat after a token recovery ends the authentication fault and reads the devices' online states again.
+        // The first active heartbeat after a token recovery or a gateway outage ends the authentication fault and reads the devices' online states again.
         private async Task CompleteAuthenticationRecoveryAsync()
         {
             if (!_awaitingHeartbeatAfterAuthRecovery)
@@ -69,7 +69,8 @@ namespace VELLERA
             _awaitingHeartbeatAfterAuthRecovery = false;
             _webhookAuthBlocked = false;
             _webhookLostStateLatched = false;
-            LogDebug($"[AUTH][RECOVER][HEARTBEAT] {DriverID} Active heartbeat after the token change. Reconciling device online states.");
+            LogDebug($"[AUTH][RECOVER][HEARTBEAT] {DriverID} Active heartbeat after the token change or an outage. Registering the callback again and reconciling device online states.");
+            await _deviceTransport.RegisterWebhookNowAsync().ConfigureAwait(false);
             await _deviceTransport.ReconcileOnlineStatesFromServerAsync().ConfigureAwait(false);
         }
 

@@ -843,6 +843,7 @@ namespace VELLERA
                                 }
 
                                 _devicesSetOffline = true;
+                                _webhookLostStateLatched = _awaitingHeartbeatAfterAuthRecovery = true;
                                 break;
                             }
 
@@ -888,6 +889,7 @@ namespace VELLERA
                                 }
 
                                 _devicesSetOffline = true;
+                                _webhookLostStateLatched = _awaitingHeartbeatAfterAuthRecovery = true;
                                 break;
                             }
 

@@ -139,6 +139,24 @@ namespace VELLERA.Tests
 		}
 
 		[Fact]
+		public void ColourLightSendsTheConfirmedKelvinAgainAfterAColour()
+		{
+			f.Run(Color, "lightDimmer:setLevel", ("level", 0.6));
+			Settle(Color, "light:isOn", "true");
+			f.Set(Color, 0x0300, 0x3F00, "4500"); // the gateway confirms 4500 K
+			Settle(Color, "lightTunable:mode", "White");
+			int mark = Mark();
+			f.Run(Color, "lightColor:setHue", ("level", 0.25));
+			Assert.True(Reached(mark, Color, 0x0300, 0x3F05, "\"hs\""));
+			Settle(Color, "lightTunable:mode", "Color");
+			Thread.Sleep(700);
+			mark = Mark();
+			f.Run(Color, "lightColorTemperature:setLevel", ("level", 4500L));
+			Assert.True(Reached(mark, Color, 0x0300, 0x3F00, "4500"), "the kelvin asked for after a colour was not sent");
+			Settle(Color, "lightTunable:mode", "White");
+		}
+
+		[Fact]
 		public void TriggersReachTheGatewayAndRaiseTheirEvents()
 		{
 			foreach (var (id, command, evt) in new[] { (Push, "Pulse", "PushEvent"), (Pulse, "Pulse", "PulseEvent"), (Pulse, "extension:pulse", "PulseEvent"),

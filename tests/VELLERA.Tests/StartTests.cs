@@ -57,15 +57,24 @@ namespace VELLERA.Tests
 			return DriverHarness.Start(driverId);
 		}
 
-		private OneHomeGateway Gateway(string token, ConcurrentQueue<string> log)
+		private OneHomeGateway Gateway(string token, ConcurrentQueue<string> log, int port = 0)
 		{
 			string data = Path.Combine(Path.GetTempPath(), "vellera-start-" + Guid.NewGuid().ToString("N") + ".json");
 			File.WriteAllText(data, OwnDevices);
-			var gateway = new OneHomeGateway(data, token, 0) { Log = log.Enqueue };
+			var gateway = new OneHomeGateway(data, token, port) { Log = log.Enqueue };
 			File.Delete(data);
 			gateway.Start();
 			_gateways.Add(gateway);
 			return gateway;
+		}
+
+		// A driver of its own, configured for the gateway and ready.
+		private DriverController StartReady(string id, OneHomeGateway gateway)
+		{
+			var controller = Start(id);
+			Assert.True(Root(controller).ApplyConfiguration(DriverHarness.GatewayConfig("127.0.0.1", gateway.Port, gateway.Token)).Success);
+			Assert.True(DriverHarness.WaitUntil(() => Platform.GetInstance(id).Startup.IsReady && DeviceTransport.GetReadyState(id), 90000), "not ready");
+			return controller;
 		}
 
 		private static IDriverConfigurationController Root(DriverController controller)
@@ -205,9 +214,7 @@ namespace VELLERA.Tests
 			const string id = "start-auth-later";
 			var log = new ConcurrentQueue<string>();
 			var gateway = Gateway("right", log);
-			var controller = Start(id);
-			Assert.True(Root(controller).ApplyConfiguration(DriverHarness.GatewayConfig("127.0.0.1", gateway.Port, "right")).Success);
-			Assert.True(DriverHarness.WaitUntil(() => Platform.GetInstance(id).Startup.IsReady && DeviceTransport.GetReadyState(id), 90000), "not ready");
+			var controller = StartReady(id, gateway);
 			Assert.True(Online(controller, Light));
 			Func<int> posts = () => log.Count(l => l.StartsWith("[GATEWAY][HTTP] POST " + OneHomeGateway.ApiPath + "/devices "));
 			Action<string> commandMeetsTheFault = device =>
@@ -235,6 +242,28 @@ namespace VELLERA.Tests
 			// After the recovery the gateway's token changes: the fault comes again.
 			gateway.ApplyConsoleLine("token rotated");
 			commandMeetsTheFault(Socket);
+		}
+
+		[Fact]
+		public void GatewayOutage_ChildrenOffline_GatewayBack_CallbackRegisteredAgainAndChildrenOnline()
+		{
+			const string id = "start-outage";
+			var log = new ConcurrentQueue<string>();
+			var gateway = Gateway("right", log);
+			var controller = StartReady(id, gateway);
+			// The webhook monitor's tick, run now rather than 90 s after the final publish (one runs at a time).
+			var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+			object tcp = typeof(Platform).GetField("_gateway", flags).GetValue(Platform.GetInstance(id));
+			Action tick = () => typeof(GatewayTcp).GetMethod("MonitorWebhookStatus", flags).Invoke(tcp, new object[] { null });
+
+			gateway.Stop();
+			Assert.True(DriverHarness.WaitUntil(() => { tick(); return !Online(controller, Light) && !Online(controller, Socket); }, 10000), "children still online");
+
+			gateway = Gateway("right", log, gateway.Port);
+			Assert.True(DriverHarness.WaitUntil(() => { tick(); return gateway.CallbackUrl != null && Online(controller, Light) && Online(controller, Socket); }, 10000), "no recovery");
+			bool on = Equals(controller.GetPropertyValue(Light, "light:isOn")?.Value, true);
+			gateway.ApplyConsoleLine("set " + Light + " 6 0x3F00 " + (!on).ToString().ToLowerInvariant());
+			Assert.True(DriverHarness.WaitUntil(() => Equals(controller.GetPropertyValue(Light, "light:isOn")?.Value, !on), 10000), "feedback lost");
 		}
 	}
 }
