@@ -369,10 +369,40 @@ namespace VELLERA
             lock (ResourceSync)
             {
                 // Already initialized and listening.
-                if (_listener != null && _listener.IsListening)
+                if (_listener != null && _listener.IsListening && _listener.Prefixes.Contains(CallbackURL))
                 {
                     LogDebug($"[LISTENER][INIT][SKIP] {DriverID} Listener already active on {CallbackURL}");
                     return;
+                }
+
+                // The owned listener is bound to an outdated callback prefix; release it before rebinding.
+                if (_listener != null)
+                {
+                    HttpListener outdatedListener = _listener;
+                    _listener = null;
+
+                    try
+                    {
+                        if (outdatedListener.IsListening)
+                            outdatedListener.Stop();
+                    }
+                    catch
+                    {
+                    }
+
+                    try
+                    {
+                        outdatedListener.Close();
+                    }
+                    catch
+                    {
+                    }
+
+                    if (listeners.TryGetValue(DriverID, out HttpListener ownedStored) &&
+                        ReferenceEquals(ownedStored, outdatedListener))
+                    {
+                        listeners.TryRemove(DriverID, out _);
+                    }
                 }
 
                 // A previous handler generation may still own this URI after a hot driver swap.
@@ -442,10 +472,10 @@ namespace VELLERA
                 return;
             }
 
+            HttpListener listener = _listener;
+
             try
             {
-                HttpListener listener = _listener;
-
                 if (listener == null || !listener.IsListening)
                 {
                     LogDebug($"[LISTENER][LOOP][ERROR] {DriverID} Listener not available.");
@@ -497,6 +527,10 @@ namespace VELLERA
             finally
             {
                 Interlocked.Exchange(ref _listenerLoopRunning, 0);
+
+                HttpListener current = _listener;
+                if (!_disposed && current != null && current.IsListening && !ReferenceEquals(current, listener))
+                    _ = StartListenerAsync();
             }
         }
 
