@@ -750,7 +750,7 @@ namespace VELLERA
                     NotifyPropertyChanged("lightDimmer:level", new DriverEntityValue(SetLevel));
                 });
             }
-            if (colorTemperature != null && colorTemperature != 3000)
+            if (colorTemperature != null)
             {
                 long clampedLevel = Math.Max(KelvinMin, Math.Min((long)colorTemperature, KelvinMax));
                 LogDebug($"[UPDATE] setLevels Direct Kelvin:{clampedLevel}");
