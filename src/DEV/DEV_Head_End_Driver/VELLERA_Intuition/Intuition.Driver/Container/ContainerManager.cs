@@ -71,8 +71,8 @@ using System.Xml.Linq;
                     );
 
                     _queuedRequests[containerKey] = (
-                        newNum: newContainerNum,
-                        oldNum: oldContainerNum,
+                        newNum: mergedTransition == transitionType ? newContainerNum : existing.newNum,
+                        oldNum: mergedTransition == transitionType ? oldContainerNum : existing.oldNum,
                         driverId: driverId,
                         transition: mergedTransition
                     );
