@@ -1833,41 +1833,44 @@ namespace VELLERA
 
         protected virtual void Dispose(bool disposing)
         {
-            if (disposed)
-                return;
-
-            if (disposing)
+            lock (_deviceLifecycleLock)
             {
-                // Dispose all devices in the centralized collection
-                if (devices != null)
-                {
-                    foreach (var device in devices.Values.ToList())
-                    {
-                        (device as DeviceBase)?.UnregisterInstallerSettings();
+                if (disposed)
+                    return;
 
-                        if (device is IDisposable disposableDevice)
+                if (disposing)
+                {
+                    // Dispose all devices in the centralized collection
+                    if (devices != null)
+                    {
+                        foreach (var device in devices.Values.ToList())
                         {
-                            try
+                            (device as DeviceBase)?.UnregisterInstallerSettings();
+
+                            if (device is IDisposable disposableDevice)
                             {
-                                disposableDevice.Dispose();
-                                LogDebug($"[Dispose] {DriverID} Device {device.Id} disposed.");
-                            }
-                            catch (Exception ex)
-                            {
-                                LogDebug($"[Dispose] {DriverID} Error disposing device {device.Id}: {ex.Message}");
+                                try
+                                {
+                                    disposableDevice.Dispose();
+                                    LogDebug($"[Dispose] {DriverID} Device {device.Id} disposed.");
+                                }
+                                catch (Exception ex)
+                                {
+                                    LogDebug($"[Dispose] {DriverID} Error disposing device {device.Id}: {ex.Message}");
+                                }
                             }
                         }
+                        devices.Clear();
+                        LogDebug($"[Dispose] {DriverID} Devices dictionary cleared.");
                     }
-                    devices.Clear();
-                    LogDebug($"[Dispose] {DriverID} Devices dictionary cleared.");
+
+                    // Clear all remove functions
+                    entityRemoveFunctions.Clear();
+                    LogDebug($"[Dispose] {DriverID} Entity removal function list cleared.");
                 }
 
-                // Clear all remove functions
-                entityRemoveFunctions.Clear();
-                LogDebug($"[Dispose] {DriverID} Entity removal function list cleared.");
+                disposed = true;
             }
-
-            disposed = true;
         }
 
         // Finalizer (in case Dispose is not explicitly called)
