@@ -346,14 +346,14 @@ namespace VELLERA
                     LogDebug(string.Format("[UPDATE] Active Event State: {0}", state));
                     device.FireEvent("PushEvent");
                     device.DeviceStatus = "On";
-                    NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus));
-                    Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith(_ => { device.DeviceStatus = ""; NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus)); });
+                    device.NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus));
+                    Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith(_ => { device.DeviceStatus = ""; device.NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus)); });
                 }
                 else
                 {
                     device.DeviceStatus = "Off";
-                    NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus));
-                    Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith(_ => { device.DeviceStatus = ""; NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus)); });
+                    device.NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus));
+                    Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith(_ => { device.DeviceStatus = ""; device.NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus)); });
                 }
             }
             else
