@@ -1417,7 +1417,7 @@ namespace VELLERA
                         device.LastHVACMode = "Auto";
                         device.CurrentTemperatureLabel = "TH Auto";
                         device.ModeIcon = "icClimateRegular";
-                        device.IsHvacModeSupported = false;
+                        device.IsHvacModeSupported = Settings.GetHVACModesVisibility(device.DriverId, deviceId) ?? true;
                         device.IsHvacAuto = device.IsHvacComfort = device.IsHvacStandby = device.IsHvacEconomy = device.IsHvacProtection = true;
                         if (device.IsHvacModeSupported) device.IsHvacMode = false;
 
@@ -1453,7 +1453,7 @@ namespace VELLERA
                         LogDebug($"[MODE_LOAD][{deviceId}] Heat mode loaded setpointHeat={device.SetpointHeat}");
 
                         device.ModeIcon = "icFireOn";
-                        device.IsHvacModeSupported = false;
+                        device.IsHvacModeSupported = Settings.GetHVACModesVisibility(device.DriverId, deviceId) ?? true;
                         device.IsHvacAuto = device.IsHvacComfort = device.IsHvacStandby = device.IsHvacEconomy = device.IsHvacProtection = true;
                         if (device.IsHvacModeSupported) device.IsHvacMode = false;
 
@@ -1500,7 +1500,7 @@ namespace VELLERA
                         LogDebug($"[MODE_LOAD][{deviceId}] Cool mode loaded setpointCool={device.SetpointCool}");
 
                         device.ModeIcon = "icCoolingRegular";
-                        device.IsHvacModeSupported = false;
+                        device.IsHvacModeSupported = Settings.GetHVACModesVisibility(device.DriverId, deviceId) ?? true;
                         device.IsHvacAuto = device.IsHvacComfort = device.IsHvacStandby = device.IsHvacEconomy = device.IsHvacProtection = true;
                         if (device.IsHvacModeSupported) device.IsHvacMode = false;
 
