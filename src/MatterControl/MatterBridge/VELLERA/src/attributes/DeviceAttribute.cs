@@ -204,7 +204,7 @@ namespace VELLERA
                     result = parsedInt;
                     return true;
                 }
-                if (double.TryParse(strValue, out double parsedDouble) && parsedDouble >= int.MinValue && parsedDouble <= int.MaxValue)
+                if (double.TryParse(strValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsedDouble) && parsedDouble >= int.MinValue && parsedDouble <= int.MaxValue)
                 {
                     result = (int)parsedDouble;
                     return true;
@@ -267,7 +267,7 @@ namespace VELLERA
                 return true;
             }
 
-            if (value is string strValue && float.TryParse(strValue, out float parsedFloat))
+            if (value is string strValue && float.TryParse(strValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float parsedFloat))
             {
                 result = parsedFloat;
                 return true;
