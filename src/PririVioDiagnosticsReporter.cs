@@ -44,7 +44,7 @@ namespace PririVio.Licensing
                 return id;
             }
         }
-        internal void RemoveProvider(Guid id) { lock (_sync) { _providers.Remove(id); _credentials.Remove(id); } }
+        internal void RemoveProvider(Guid id) { lock (_sync) { _providers.Remove(id); _credentials.Remove(id); _authenticatedMode = _credentials.Count > 0; } }
         public void Start()
         { lock (_sync) { if (_disposed || _started) return; _started = true; _client.StateChanged += OnStateChanged; _timer = new Timer(TimerCallback, null, 15000, 60000); } }
         private void OnStateChanged(PririVioLicenseClient.Snapshot s)
