@@ -168,10 +168,10 @@ namespace VELLERA
         {
             try
             {
+                DeviceTransport.HandleCommand(DriverId, ControllerId, 257, 16128, true);
                 State = LockState.Locking;
                 TriggerLockStateChangedEvent();
                 _lockStateTimer?.Change(StateTransitionTimeInMilliSec, Timeout.Infinite);
-                DeviceTransport.HandleCommand(DriverId, ControllerId, 257, 16128, true);
 
                 LogDebug("[COMMAND] Locking Door Lock");
                 return LockErrorCode.None;
@@ -180,7 +180,7 @@ namespace VELLERA
             {
                 LogDebug($"[ERROR][LOCK] Failed to lock: {ex.Message}");
                 LogDebug($"[ERROR][LOCK] Stack: {ex.StackTrace}");
-                return LockErrorCode.None;
+                return LockErrorCode.TimedOut;
             }
         }
 
@@ -197,10 +197,10 @@ namespace VELLERA
 
                 LogDebug($"[ACCESS][ALLOWED][UNLOCK] {ControllerId} Unlock allowed. Reason=[{accessReason}]");
 
+                DeviceTransport.HandleCommand(DriverId, ControllerId, 257, 16128, false);
                 State = LockState.Unlocking;
                 TriggerLockStateChangedEvent();
                 _lockStateTimer?.Change(StateTransitionTimeInMilliSec, Timeout.Infinite);
-                DeviceTransport.HandleCommand(DriverId, ControllerId, 257, 16128, false);
 
                 LogDebug("[COMMAND] Unlocking Door Lock");
                 return LockErrorCode.None;
@@ -209,7 +209,7 @@ namespace VELLERA
             {
                 LogDebug($"[ERROR][ACCESS][UNLOCK] Failed to validate Smart Access: {ex.Message}");
                 LogDebug($"[ERROR][ACCESS][UNLOCK] Stack: {ex.StackTrace}");
-                return LockErrorCode.None;
+                return LockErrorCode.TimedOut;
             }
         }
 
