@@ -108,9 +108,9 @@ namespace VELLERA
             try
             {
                 LogDebug($"[10][OPEN][START] {DriverID} Publishing devices...");
-                await StartRequest();
                 try
                 {
+                    await StartRequest();
                     if (MultiInstanceStartupGate.IsReadyForPublish)
                     {
                         // The gateway's normal startup path does not publish directly. StartRequest() already
@@ -1256,6 +1256,8 @@ namespace VELLERA
             }
 
             LogDebug($"[AUTH][RETRY][UNKNOWN] {DriverID} Updated token retry returned non-auth result. HTTP=[{(int)retry.StatusCode} {retry.StatusCode}] Reason=[{retry.Exception?.Message ?? retry.ReasonPhrase ?? "Unknown"}]");
+            _awaitingHeartbeatAfterAuthRecovery = true;
+            RestartWebhookMonitorAfterConnectionError();
         }
         private void RestartWebhookMonitorAfterConnectionError()
         {
