@@ -38,7 +38,7 @@ namespace VELLERA
                 block.Fields[key]=value;
             }
             close();
-            foreach(var group in document.Records.Where(r=>!string.IsNullOrWhiteSpace(r.Get("DriverId"))).GroupBy(r=>r.Get("DriverId"),StringComparer.Ordinal).Where(g=>g.Count()>1))foreach(var duplicate in group)duplicate.Kind=RecordKind.Malformed;
+            foreach(var group in document.Records.Where(r=>r.Kind!=RecordKind.ValidDeviceSetting&&!string.IsNullOrWhiteSpace(r.Get("DriverId"))).GroupBy(r=>r.Get("DriverId"),StringComparer.Ordinal).Where(g=>g.Count()>1))foreach(var duplicate in group)duplicate.Kind=RecordKind.Malformed;
             return document;
         }
         internal static bool IsExpected(Exception ex){return ex is IOException||ex is UnauthorizedAccessException||ex is SecurityException||ex is JsonReaderException||ex is FormatException||ex is ArgumentException;}
