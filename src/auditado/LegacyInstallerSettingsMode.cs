@@ -68,7 +68,7 @@ namespace VELLERA
             lock (Sync)
             {
                 SavedChildIdentityAudit audit;
-                if (!IdentityAudits.TryGetValue(driverId, out audit)) return;
+                if (!IdentityAudits.TryGetValue(driverId, out audit) || audit == null) return;
                 string issue = audit.CheckLiveDevice(deviceId, deviceSubType);
                 if (issue != null) LogDebug("[IDENTITY][MODEL_CONFLICT] " + "DriverId=[" + driverId + "], " + issue);
             }
@@ -330,7 +330,11 @@ namespace VELLERA
 
                 sourceManifestSha256 = ComputeFileSha256(ManifestPath);
                 string source = File.ReadAllText(ManifestPath);
-                JObject manifest = JObject.Parse(source);
+                JObject manifest;
+                using (JsonTextReader reader = new JsonTextReader(new StringReader(source)) { DateParseHandling = DateParseHandling.None })
+                {
+                    manifest = JObject.Load(reader);
+                }
                 Dictionary<string, JObject> references = new Dictionary<string, JObject>(StringComparer.Ordinal);
                 foreach (JObject item in manifest.Descendants().OfType<JObject>().Concat(new[] { manifest }))
                 {
