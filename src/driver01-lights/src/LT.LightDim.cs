@@ -191,6 +191,7 @@ namespace VELLERA
     {
         // ---------- Rate limit ----------
         private Timer? _RateLimitTimer;
+        private readonly object _rateLimitLock = new object();
         private Timer? _RateLimitFeedback;
         private Timer? _dimmerActionTimer;
         private Timer? _dimmerAutoStopTimer;
@@ -480,13 +481,16 @@ namespace VELLERA
 
         private void RateLimitTimer()
         {
-            if (_RateLimitTimer == null)
+            lock (_rateLimitLock)
             {
-                _RateLimitTimer = new Timer(RateLimitObject, null, RateLimitDelay, Timeout.Infinite);
-            }
-            else
-            {
-                _RateLimitTimer.Change(RateLimitDelay, Timeout.Infinite);
+                if (_RateLimitTimer == null)
+                {
+                    _RateLimitTimer = new Timer(RateLimitObject, null, RateLimitDelay, Timeout.Infinite);
+                }
+                else
+                {
+                    _RateLimitTimer.Change(RateLimitDelay, Timeout.Infinite);
+                }
             }
         }
 
@@ -494,13 +498,16 @@ namespace VELLERA
         {
             try
             {
-                EntityLightDimmer? device = GetDevice(ControllerId);
-                if (device != null)
+                lock (_rateLimitLock)
                 {
-                    device.SetLevel = PendingLevel;
-                    device.LevelChangeEvent();
-                    _RateLimitTimer?.Dispose();
-                    _RateLimitTimer = null;
+                    EntityLightDimmer? device = GetDevice(ControllerId);
+                    if (device != null)
+                    {
+                        device.SetLevel = PendingLevel;
+                        device.LevelChangeEvent();
+                        _RateLimitTimer?.Dispose();
+                        _RateLimitTimer = null;
+                    }
                 }
             }
             catch (Exception ex)
@@ -562,7 +569,7 @@ namespace VELLERA
                 {
                     device.SetLevel = (state ? 1.0 : 0.0);
                     LogDebug($"[COMMAND][SEND] Desired=[{state}], ConfirmedKnown=[{device.HasIncomingIsOn}], Confirmed=[{device.IncomingIsOn}], Level=[{device.SetLevel}]");
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)(device.SetLevel * 100)); // Send Light Type On or Off with  Cluster=LevelControl 0x0008 Attribute currentLevel|SwitchOnPercent=0x3F00
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)Math.Round(device.SetLevel * 100)); // Send Light Type On or Off with  Cluster=LevelControl 0x0008 Attribute currentLevel|SwitchOnPercent=0x3F00
                     device.WasExplicitCommand = true;
                 }
                 else if (!isStateChanged)
@@ -715,7 +722,7 @@ namespace VELLERA
                     if (!device.HasConfirmedLevel || HasChanged(device.LastConfirmedLevel, device.SetLevel))
                     {
                         LogDebug($"[UPDATE] Stage 4 [FROM MID SLIDER] LightDimmerLevel Only: {SetLevel} sending directly");
-                        DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)(device.SetLevel * 100)); // Send Level to Device Cluster |LevelControl 0x0008... Attribute= currentLevel 0x3F00
+                        DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)Math.Round(device.SetLevel * 100)); // Send Level to Device Cluster |LevelControl 0x0008... Attribute= currentLevel 0x3F00
                         WasExplicitCommand = false;
                     }
 
@@ -736,7 +743,7 @@ namespace VELLERA
                     IsOn = NewState;
                     LogDebug($"[UPDATE] Stage 5 [REQUIRES EXPLICIT??] Light state changed due to dimmer edge: IsOn = {IsOn} from newState = {NewState}");
                     NotifyPropertyChanged("light:isOn", new DriverEntityValue(IsOn));
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)(device.SetLevel * 100));// Send Level to Device Cluster=LevelControl 0x0008 Attribute currentLevel 0x3F00
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, 0x0008, 0x3F00, (byte)Math.Round(device.SetLevel * 100));// Send Level to Device Cluster=LevelControl 0x0008 Attribute currentLevel 0x3F00
                 }
             }
         }
