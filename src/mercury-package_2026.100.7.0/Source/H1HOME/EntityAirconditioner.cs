@@ -547,13 +547,13 @@ namespace VELLERA
                 device.NotifyPropertyChanged("isfanhigh", new DriverEntityValue(device.IsFanHigh));
                 device.NotifyPropertyChanged("isfanauto", new DriverEntityValue(device.IsFanAuto));
 
-                if (CH && device.DeviceStatus != mode)
+                if (CH && device.LastFanMode != mode)
                 {
                     LogDebug($"[DEBUG] SetFanModeState triggered with CH={CH}, DeviceStatus={device.DeviceStatus}, Mode={mode}");
                     DeviceTransport.HandleCommand(this.DriverId, ControllerId, 514, 16129, mode);
                 }
 
-                device.DeviceStatus = mode;
+                device.LastFanMode = mode;
                 device.NotifyPropertyChanged("devicestatus", new DriverEntityValue(device.DeviceStatus));
             }
             else
@@ -1176,6 +1176,7 @@ namespace VELLERA
 
         public string SendMode { get; set; }
         public string LastActiveMode { get; set; } = "auto";
+        private string LastFanMode;
 
         public void UpdateSystem(string deviceId, string state)
         {
@@ -1254,6 +1255,7 @@ namespace VELLERA
                         {
                             device.LastActiveMode = "auto";
                             device.IsAuto = false;
+                            device.AutoModeEnabled = true;
                             device.DeviceStatus = "Auto";
                             device.CurrentTemperatureLabel = "AC Auto";
                             device.ModeIcon = "icClimateRegular";
