@@ -887,7 +887,7 @@ namespace VELLERA
                 {
                     device.SetLevel = state ? 1.0 : 0.0;
                     LogDebug($"[COMMAND][SEND] Desired=[{state}], ConfirmedKnown=[{device.HasIncomingIsOn}], Confirmed=[{device.IncomingIsOn}], Level=[{device.SetLevel}]");
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)(device.SetLevel * 100));
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)Math.Round(device.SetLevel * 100));
                     device.WasExplicitCommand = true;
                 }
                 else if (!stateChanged)
@@ -1119,7 +1119,7 @@ namespace VELLERA
                 if (!device.HasConfirmedLevel || HasChanged(device.LastConfirmedLevel, device.SetLevel))
                 {
                     LogDebug($"[UPDATE] Stage 4 [FROM MID SLIDER] SetLevel Only: {SetLevel} sending directly");
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)(device.SetLevel * 100));
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)Math.Round(device.SetLevel * 100));
                     WasExplicitCommand = false;
                 }
             }
@@ -1130,7 +1130,7 @@ namespace VELLERA
                 IsOn = NewState;
                 LogDebug($"[UPDATE] Stage 5 Light state changed due to dimmer edge: IsOn = {IsOn} from newState = {NewState}");
                 NotifyPropertyChanged("light:isOn", new DriverEntityValue(IsOn));
-                DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)(device.SetLevel * 100));
+                DeviceTransport.HandleCommand(DriverId, ControllerId, 8, 16128, (byte)Math.Round(device.SetLevel * 100));
             }
         }
         /// <summary>

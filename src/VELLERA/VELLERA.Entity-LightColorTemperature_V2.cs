@@ -618,7 +618,7 @@ namespace VELLERA
 
                     LogDebug($"[COMMAND][SEND] Desired=[{state}], ConfirmedKnown=[{device.HasIncomingIsOn}], Confirmed=[{device.IncomingIsOn}], Level=[{device.SetLevel}]");
 
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)(device.SetLevel * 100));
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)Math.Round(device.SetLevel * 100));
                     device.WasExplicitCommand = true;
                 }
                 else if (!isOnChanged)
@@ -857,7 +857,7 @@ namespace VELLERA
                     if (!device.HasConfirmedLevel || HasChanged(device.LastConfirmedLevel, device.SetLevel))
                     {
                         LogDebug($"[UPDATE] Stage 4 [FROM MID SLIDER] SetLevel Only: {SetLevel} sending directly");
-                        DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)(device.SetLevel * 100));
+                        DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)Math.Round(device.SetLevel * 100));
                         WasExplicitCommand = false;
                     }
                 }
@@ -871,7 +871,7 @@ namespace VELLERA
 
                     LogDebug($"[UPDATE] Stage 5 Light state changed due to dimmer edge: IsOn = {IsOn} from newState = {NewState}");
                     NotifyPropertyChanged("light:isOn", new DriverEntityValue(IsOn));      // this is broadcast to the Entity subscribers
-                    DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)(device.SetLevel * 100));
+                    DeviceTransport.HandleCommand(DriverId, ControllerId, (int)UpdaterType.ON_OFF, (int)OperationId.Set, (byte)Math.Round(device.SetLevel * 100));
                 }
             }
         }
