@@ -22,6 +22,7 @@ namespace VELLERA
 
         // Double Timer Management for RateLimit and Feedback - 250ms, 400ms
         private System.Threading.Timer _RateLimitTimer;
+        private readonly object _rateLimitLock = new object();
         private System.Threading.Timer _RateLimitFeedback;
 
         // Rate limiter - Time in milliseconds to avoid spamming the Virtual Light with commands that will crush the 1HOME
@@ -530,13 +531,16 @@ namespace VELLERA
         #region Rate limit methods
         private void RateLimitTimer()
         {
-            if (_RateLimitTimer == null)
+            lock (_rateLimitLock)
             {
-                _RateLimitTimer = new System.Threading.Timer(RateLimitObject, null, RateLimitDelay, Timeout.Infinite);
-            }
-            else
-            {
-                _RateLimitTimer.Change(RateLimitDelay, Timeout.Infinite);
+                if (_RateLimitTimer == null)
+                {
+                    _RateLimitTimer = new System.Threading.Timer(RateLimitObject, null, RateLimitDelay, Timeout.Infinite);
+                }
+                else
+                {
+                    _RateLimitTimer.Change(RateLimitDelay, Timeout.Infinite);
+                }
             }
         }
 
@@ -544,26 +548,29 @@ namespace VELLERA
         {
             try
             {
-                // update device state
-                EntityLightColorTemperature device = GetDevice(ControllerId);
-
-                if (device != null)
+                lock (_rateLimitLock)
                 {
-                    if (PendingLevel >= 0 && PendingLevel <= 1.0) // value needs to be rate limited to ensure that hardware receives the put values
-                    {
-                        device.SetLevel = PendingLevel;
-                        device.PendingLevel = -1; // do not trigger another event
-                        device.LevelChangeEvent();
-                    }
+                    // update device state
+                    EntityLightColorTemperature device = GetDevice(ControllerId);
 
-                    if (PendingKelvin >= device.KelvinMin && PendingKelvin <= device.KelvinMax) // value needs to be rate limited to ensure that hardware receives the put values
+                    if (device != null)
                     {
-                        device.SetKelvin = PendingKelvin;
-                        device.PendingKelvin = -1; // do not trigger another event
-                        device.KelvinChangeEvent();
+                        if (PendingLevel >= 0 && PendingLevel <= 1.0) // value needs to be rate limited to ensure that hardware receives the put values
+                        {
+                            device.SetLevel = PendingLevel;
+                            device.PendingLevel = -1; // do not trigger another event
+                            device.LevelChangeEvent();
+                        }
+
+                        if (PendingKelvin >= device.KelvinMin && PendingKelvin <= device.KelvinMax) // value needs to be rate limited to ensure that hardware receives the put values
+                        {
+                            device.SetKelvin = PendingKelvin;
+                            device.PendingKelvin = -1; // do not trigger another event
+                            device.KelvinChangeEvent();
+                        }
+                        _RateLimitTimer?.Dispose();
+                        _RateLimitTimer = null;
                     }
-                    _RateLimitTimer?.Dispose();
-                    _RateLimitTimer = null;
                 }
             }
             catch (Exception ex)
