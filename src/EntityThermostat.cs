@@ -1413,6 +1413,7 @@ namespace VELLERA
                     if (device.AutoEnabled)
                     {
                         device.IsAuto = false;
+                        device.AutoModeEnabled = true;
                         device.DeviceStatus = "Auto";
                         device.LastHVACMode = "Auto";
                         device.CurrentTemperatureLabel = "TH Auto";
