@@ -75,6 +75,14 @@ namespace VELLERA.Tests
 		}
 
 		[Fact]
+		public void Load_RootBesideDeviceRecordsOfTheSameDriver_KeepsTheRoot()
+		{
+			File.WriteAllText(Cfg, "DriverId=7\nHost=10.0.0.5\nPort=8080\nToken=tok\n\nDriverId=7\nDeviceID=a\nDeviceType=light\n\nDriverId=7\nDeviceID=b\nDeviceType=shade\n");
+			Assert.Equal("10.0.0.5", Assert.Single(Load("7")).Get("Host"));
+			Assert.Contains(_log, l => l.Contains("[VALID]"));
+		}
+
+		[Fact]
 		public void Load_StoredUnusableHost_KeptButDegraded()
 		{
 			File.WriteAllText(Cfg, "DriverId=7\nHost=http://10.0.0.5\nPort=8080\nToken=tok\n");

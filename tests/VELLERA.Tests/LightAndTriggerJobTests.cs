@@ -90,6 +90,10 @@ namespace VELLERA.Tests
 			Settle(Dim, "lightDimmer:level", "1");
 			f.Set(Dim, 8, 0x3F00, "25");
 			Settle(Dim, "lightDimmer:level", "0.25");
+			Thread.Sleep(700);
+			mark = Mark();
+			f.Run(Dim, "lightDimmer:setLevel", ("level", 0.29)); // 0.29 * 100 is a hair under 29
+			Assert.True(Reached(mark, Dim, 8, 0x3F00, "29"));
 		}
 
 		[Fact]
@@ -103,6 +107,9 @@ namespace VELLERA.Tests
 				f.Run(id, "lightDimmer:setLevel", ("level", 0.42));
 				Assert.True(Reached(mark, id, 8, 0x3F00, "42"));
 				Settle(id, "light:isOn", "true");
+				Thread.Sleep(700);
+				f.Run(id, "lightDimmer:setLevel", ("level", 0.29));
+				Assert.True(Reached(mark, id, 8, 0x3F00, "29"), id);
 				f.Run(id, "lightColorTemperature:setLevel", ("level", 3700L), ("transitionTime", 0L));
 				Assert.True(Reached(mark, id, 0x0300, 0x3F00, "3700"), id);
 				Settle(id, "lightColorTemperature:level", "3700");
@@ -131,6 +138,9 @@ namespace VELLERA.Tests
 			f.Run(Color, "lightTunable:setLevels", ("colorTemperature", 3500L));
 			Assert.True(Reached(mark, Color, 0x0300, 0x3F00, "3500"));
 			Settle(Color, "lightTunable:mode", "White");
+			Thread.Sleep(700);
+			f.Run(Color, "lightTunable:setLevels", ("colorTemperature", 3000L));
+			Assert.True(Reached(mark, Color, 0x0300, 0x3F00, "3000"), "a request of exactly 3000 K was dropped");
 			f.Set(Color, 0x0300, 0x3F01, "120.5"); // fractional values were dropped by ushort.TryParse
 			f.Set(Color, 0x0300, 0x3F02, "40.7");
 			Settle(Color, "lightColor:hue", "0.33");

@@ -156,6 +156,8 @@ namespace VELLERA.Tests
 			f.Run(Thermostat, "extension:setpointheat", ("setpoint", 21.5));
 			Assert.True(Sent(Thermostat, Hvac, 0x3F01, v => (double)v == 21.5));
 			Assert.True(f.WaitFor(Thermostat, "setpointHeat", v => v == "21.5"));
+			f.Run(Thermostat, "hvaccomfort"); // a preset after a mode was chosen
+			Assert.True(Sent(Thermostat, Hvac, 0x3F03, v => (int)v == 1));
 
 			f.Run(Thermostat, "cool");
 			Assert.True(Sent(Thermostat, Hvac, 0x3F05, v => (string)v == "cool"));
@@ -164,6 +166,8 @@ namespace VELLERA.Tests
 			Assert.True(f.WaitFor(Thermostat, "setpointCool", v => v == "24") && f.WaitFor(Thermostat, "currentTemperature", v => v == "23.4"));
 			f.Set(Thermostat, Hvac, 0x3F05, "\"off\"");
 			Assert.True(f.WaitFor(Thermostat, "devicestatus", v => v == "Off"));
+			f.Run(Thermostat, "auto");
+			Assert.True(f.WaitFor(Thermostat, "autoModeEnabled", v => v == "true"));
 		}
 
 		[Fact]
@@ -193,6 +197,11 @@ namespace VELLERA.Tests
 			Mark();
 			f.Set(Ac, 0x0006, 0x3F00, "true");
 			Assert.True(Sent(Ac, Hvac, 0x3F05, v => (string)v == "cool") && f.WaitFor(Ac, "devicestatus", v => v == "Cooling"));
+			f.Run(Ac, "fanlowcmd"); // the fan speed leaves the mode's status alone
+			Assert.True(Sent(Ac, FanControl, 0x3F01, v => (string)v == "low") && f.WaitFor(Ac, "isfanlow", v => v == "false"));
+			Assert.Equal("Cooling", f.Get(Ac, "devicestatus").ToString());
+			f.Run(Ac, "auto");
+			Assert.True(f.WaitFor(Ac, "devicestatus", v => v == "Auto") && f.WaitFor(Ac, "autoModeEnabled", v => v == "true"));
 		}
 
 		[Fact]

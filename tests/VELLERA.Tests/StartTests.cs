@@ -242,6 +242,13 @@ namespace VELLERA.Tests
 			// After the recovery the gateway's token changes: the fault comes again.
 			gateway.ApplyConsoleLine("token rotated");
 			commandMeetsTheFault(Socket);
+
+			// The token is put right while the gateway is down: the monitor runs again and recovers once the gateway is back.
+			gateway.Stop();
+			Assert.True(Root(controller).ApplyConfiguration(DriverHarness.GatewayConfig("127.0.0.1", gateway.Port, "rotated")).Success);
+			Assert.True(DriverHarness.WaitUntil(() => ConsoleText().Contains("[AUTH][RETRY][UNKNOWN] " + id), 10000));
+			gateway = Gateway("rotated", log, gateway.Port);
+			Assert.True(DriverHarness.WaitUntil(() => DeviceTransport.GetReadyState(id) && Online(controller, Light), 60000), "the monitor did not run again");
 		}
 
 		[Fact]
