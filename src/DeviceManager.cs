@@ -102,7 +102,7 @@ namespace VELLERA
                 EntitySensorContact.RemoveDevice,
                 EntitySensorHumidity.RemoveDevice,
                 EntitySensorLight.RemoveDevice,
-                EntitynSensorOccupancy.RemoveDevice,
+                EntitySensorOccupancy.RemoveDevice,
                 EntitySensorTemperature.RemoveDevice,
                 EntityGenericDevice.RemoveDevice
             };

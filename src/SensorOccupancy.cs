@@ -7,7 +7,7 @@ namespace VELLERA
     public class SensorOccupancy : DeviceBase, IDevice
     {
         private readonly Platform _platform;
-        private readonly EntitynSensorOccupancy _entity;
+        private readonly EntitySensorOccupancy _entity;
         private readonly string DriverID;
 
 
@@ -24,7 +24,7 @@ namespace VELLERA
             DriverID = _platform.GetDriverId();
             Attributes = attributes;
 
-            _entity = new EntitynSensorOccupancy(id, DriverID);
+            _entity = new EntitySensorOccupancy(id, DriverID);
 
             _platform.AddDevice(name, Definitions.DeviceUxCategory.Sensor, deviceSubType, backendType, roomId, _entity);
         }

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 
 namespace VELLERA
 {
-    public class EntitynSensorOccupancy : ReflectedAttributeDriverEntity
+    public class EntitySensorOccupancy : ReflectedAttributeDriverEntity
     {
         private readonly IDriverLogger _driverLogger;
         private readonly IComponentLogger _componentLogger;
@@ -39,7 +39,7 @@ namespace VELLERA
         /// If a device with the same ID already exists in the registry, it will be disposed before being replaced.
         /// This ensures proper cleanup of resources associated with the replaced device instance.
         /// </remarks>
-        public static void RegisterDevice(string deviceId, EntitynSensorOccupancy device)
+        public static void RegisterDevice(string deviceId, EntitySensorOccupancy device)
         {
             if (Devices.TryGetValue(deviceId, out var existing))
             {
@@ -54,7 +54,7 @@ namespace VELLERA
         /// </summary>
         /// <param name="deviceId">The unique identifier of the device to retrieve.</param>
         /// <returns>The device instance if found; otherwise, <c>null</c>.</returns>
-        public static EntitynSensorOccupancy GetDevice(string deviceId) => 
+        public static EntitySensorOccupancy GetDevice(string deviceId) => 
             Devices.TryGetValue(deviceId, out var device) ? device : null;
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace VELLERA
         /// Retrieves all device instances from the internal collection.
         /// </summary>
         /// <returns>A read-only collection containing all device instances currently stored.</returns>
-        public static IReadOnlyCollection<EntitynSensorOccupancy> GetAllDevices() =>
+        public static IReadOnlyCollection<EntitySensorOccupancy> GetAllDevices() =>
             Devices.Values.ToList().AsReadOnly();
         
         /// <summary>
@@ -83,7 +83,7 @@ namespace VELLERA
         public override void Dispose()
         {
             RuntimeDeviceRegistry.RemoveIfOwned(Devices, ControllerId, this);
-            LogDebug($"[DISPOSED] EntitynSensorOccupancy for {ControllerId}");
+            LogDebug($"[DISPOSED] EntitySensorOccupancy for {ControllerId}");
         }
 
         [EntityEventAttribute(Id = "OccupiedEvent", FriendlyName = "Room Occupied", NameLocalizationKey = "eventOccupancyOccupied")]
@@ -138,7 +138,7 @@ namespace VELLERA
         }
         
         /// <summary>
-        /// Initializes a new instance of the EntitynSensorOccupancy class.
+        /// Initializes a new instance of the EntitySensorOccupancy class.
         /// </summary>
         /// <param name="controllerId">The unique identifier of the entity controller.</param>
         /// <param name="driverId">The driver identifier that manages this device.</param>
@@ -147,7 +147,7 @@ namespace VELLERA
         /// configures visibility settings, sets up UI XML definitions, initializes logging mechanisms, and registers
         /// the device with the controller.
         /// </remarks>
-        public EntitynSensorOccupancy(string controllerId, string driverId) : base(controllerId)
+        public EntitySensorOccupancy(string controllerId, string driverId) : base(controllerId)
         {
             try
             {
@@ -184,7 +184,7 @@ namespace VELLERA
             }
             catch (Exception ex)
             {
-                LogDebug($"[ERROR] {DriverId} {nameof(EntitynSensorOccupancy)} in constructor: {ex.Message}");
+                LogDebug($"[ERROR] {DriverId} {nameof(EntitySensorOccupancy)} in constructor: {ex.Message}");
                 throw;
             }
         }
@@ -317,7 +317,7 @@ namespace VELLERA
             }
         }
         
-        private static readonly ConcurrentDictionary<string, EntitynSensorOccupancy> Devices = new ConcurrentDictionary<string, EntitynSensorOccupancy>();
+        private static readonly ConcurrentDictionary<string, EntitySensorOccupancy> Devices = new ConcurrentDictionary<string, EntitySensorOccupancy>();
         
     }
 }
