@@ -10,7 +10,7 @@ using Xunit;
 
 namespace VELLERA.Tests
 {
-	// Drives the identity migration of issue 10 through a Platform started as the host does, one scan at a time.
+	// Drives the identity migration through a Platform started as the host does, one scan at a time.
 	public class ManagedIdentityTests : IDisposable
 	{
 		private const string Data = "/user/Data", Manifest = Data + "/PyngDeviceManifest/DeviceManifest.cfg";

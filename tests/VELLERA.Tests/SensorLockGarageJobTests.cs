@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VELLERA.Tests
 {
-	// Issue 7: sensors, door lock with its users, garage door, run as the host runs them against the stand-in gateway.
+	// Sensors, door lock with its users, garage door, run as the host runs them against the stand-in gateway.
 	[Collection("gateway")]
 	public sealed class SensorLockGarageJobTests
 	{

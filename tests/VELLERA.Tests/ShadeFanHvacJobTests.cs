@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VELLERA.Tests
 {
-	// Issue 8: shade, shade group, fan, thermostat and air conditioner, as a Crestron user gets them.
+	// Shade, shade group, fan, thermostat and air conditioner, as a Crestron user gets them.
 	[Collection("gateway")]
 	public sealed class ShadeFanHvacJobTests
 	{
