@@ -377,33 +377,7 @@ namespace VELLERA
 
                 // The owned listener is bound to an outdated callback prefix; release it before rebinding.
                 if (_listener != null)
-                {
-                    HttpListener outdatedListener = _listener;
-                    _listener = null;
-
-                    try
-                    {
-                        if (outdatedListener.IsListening)
-                            outdatedListener.Stop();
-                    }
-                    catch
-                    {
-                    }
-
-                    try
-                    {
-                        outdatedListener.Close();
-                    }
-                    catch
-                    {
-                    }
-
-                    if (listeners.TryGetValue(DriverID, out HttpListener ownedStored) &&
-                        ReferenceEquals(ownedStored, outdatedListener))
-                    {
-                        listeners.TryRemove(DriverID, out _);
-                    }
-                }
+                    StopListener();
 
                 // A previous handler generation may still own this URI after a hot driver swap.
                 // Retire that stale listener so we never close another generation's socket.
