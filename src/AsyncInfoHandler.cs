@@ -513,6 +513,31 @@ namespace VELLERA
         {
             string json = string.Empty;
 
+            // Only the gateway this handler talks to may post device changes.
+            IPAddress remote = context.Request.RemoteEndPoint?.Address;
+            if (remote != null && remote.IsIPv4MappedToIPv6)
+                remote = remote.MapToIPv4();
+
+            IPAddress[] gatewayAddresses = new IPAddress[0];
+            try
+            {
+                gatewayAddresses = await Dns.GetHostAddressesAsync(DeviceIP);
+            }
+            catch (Exception ex)
+            {
+                LogDebug($"[WEBHOOK][POST][RESOLVE_WARNING] {DriverID} Host=[{DeviceIP}], Error=[{ex.Message}]");
+            }
+
+            if (remote == null || !gatewayAddresses.Contains(remote))
+            {
+                LogDebug($"[WEBHOOK][POST][REJECTED] {DriverID} Remote=[{remote}] is not the gateway [{DeviceIP}].");
+                context.Response.StatusCode = 403;
+                context.Response.ContentLength64 = 0L;
+                context.Response.KeepAlive = false;
+                context.Response.Close();
+                return;
+            }
+
             try
             {
                 Encoding requestEncoding = Encoding.UTF8;

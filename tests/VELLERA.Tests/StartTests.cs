@@ -3,6 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -174,6 +177,18 @@ namespace VELLERA.Tests
 		[Fact]
 		public void GatewayAttribute_ReachesTheEntityProperty()
 		{
+			// A post from a host other than the gateway is refused: 127.0.0.2 stands for another machine.
+			var otherHost = new SocketsHttpHandler { ConnectCallback = async (context, token) =>
+			{
+				var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+				socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+				await socket.ConnectAsync(context.DnsEndPoint, token);
+				return new NetworkStream(socket, true);
+			} };
+			string message = "{\"messages\":[{\"type\":\"attribute\",\"payload\":{\"deviceId\":\"" + Temp + "\",\"endpointId\":1,\"clusterId\":1026,\"attributeId\":16128,\"value\":25}}]}";
+			using (var client = new HttpClient(otherHost))
+				Assert.Equal(HttpStatusCode.Forbidden, client.PostAsync(f.Gateway.CallbackUrl, new StringContent(message)).Result.StatusCode);
+
 			f.Set(Temp, 0x0402, 0x3F00, "19.5");
 			Assert.True(f.WaitFor(Temp, "textDisplayLabel1", v => v == "19.5°C"));
 		}
